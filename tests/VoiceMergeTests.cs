@@ -52,6 +52,23 @@ public class VoiceMergeTests
     }
 
     [Fact]
+    public void Merge4KeepsZeroSizeEntries()
+    {
+        using var t = new Temp();
+        byte[][] old = { Pak.Bytes(5, 1), Pak.Bytes(20, 2), new byte[0], Pak.Bytes(3, 4) };
+        File.WriteAllBytes(t.Path("VOICE0.PAK"), Pak.Write(0, 16, new Chunk[0], old));
+        byte[] clip = Pak.Bytes(9, 5);
+        File.WriteAllBytes(t.Path("voices.bin"), Pak.Voices((4, new byte[0]), (5, clip)));
+
+        var (code, output) = Exe.Run(Merge4, new[] { "--pak", t.Path("VOICE0.PAK"), "--data", t.Path("voices.bin") });
+
+        Assert.True(code == 0, output);
+        var pak = Pak.Read(File.ReadAllBytes(t.Path("VOICE0.PAK")));
+        Assert.Equal(new[] { 5, 20, 0, 3, 0, 9 }, pak.Sizes);
+        Assert.Equal(old.Append(new byte[0]).Append(clip), pak.Payloads);
+    }
+
+    [Fact]
     public void Merge2ReplacesIdsInRangeAndAppendsTheOthers()
     {
         using var t = new Temp();

@@ -398,9 +398,9 @@ class Program
         {
             long off = h.EntryOffset(i);
             int sz = h.EntrySize(i);
-            // Every entry must start after the header and have a positive size. A zero-size clip
-            // accepted by the scan stops the run here.
-            if (off < headerSize || sz <= 0)
+            // Every entry must start after the header and have a non-negative size. A zero-size
+            // entry takes no block, as in the layout pass.
+            if (off < headerSize || sz < 0)
                 throw new IOException("verify failed: bad entry offset/size");
             if (off + sz > expectedTotal)
                 throw new IOException("verify failed: entry beyond file");
