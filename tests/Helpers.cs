@@ -15,9 +15,8 @@ class Chunk
 
 class Pak
 {
-    public int Count, BlockSize;
+    public int Count;
     public List<Chunk> Chunks = new List<Chunk>();
-    public List<int> Sizes = new List<int>();
     public List<byte[]> Payloads = new List<byte[]>();
 
     // The table starts after the 32-byte fixed area, the count and flag bytes, 6 bytes a chunk,
@@ -62,11 +61,8 @@ class Pak
 
     public static Pak Read(byte[] raw)
     {
-        var pak = new Pak
-        {
-            Count = BitConverter.ToInt32(raw, 4),
-            BlockSize = BitConverter.ToInt32(raw, 12),
-        };
+        var pak = new Pak { Count = BitConverter.ToInt32(raw, 4) };
+        int blockSize = BitConverter.ToInt32(raw, 12);
         int chunks = raw[32];
         for (int c = 0; c < chunks; c++)
         {
@@ -77,9 +73,8 @@ class Pak
         int table = TableStart(chunks);
         for (int i = 0; i < pak.Count; i++)
         {
-            long offset = (long)BitConverter.ToInt32(raw, table + 8 * i) * pak.BlockSize;
+            long offset = (long)BitConverter.ToInt32(raw, table + 8 * i) * blockSize;
             int size = BitConverter.ToInt32(raw, table + 8 * i + 4);
-            pak.Sizes.Add(size);
             pak.Payloads.Add(raw[(int)offset..(int)(offset + size)]);
         }
         return pak;

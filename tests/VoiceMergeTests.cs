@@ -64,7 +64,7 @@ public class VoiceMergeTests
 
         Assert.True(code == 0, output);
         var pak = Pak.Read(File.ReadAllBytes(t.Path("VOICE0.PAK")));
-        Assert.Equal(new[] { 5, 20, 0, 3, 0, 9 }, pak.Sizes);
+        Assert.Equal(new[] { 5, 20, 0, 3, 0, 9 }, pak.Payloads.Select(p => p.Length));
         Assert.Equal(old.Append(new byte[0]).Append(clip), pak.Payloads);
     }
 
