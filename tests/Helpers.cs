@@ -1,4 +1,4 @@
-// Test helpers: a PAK writer and reader after the format in 003_part's header comment and its
+// Test helpers: a PAK writer and reader after the format in LBEE_VoiceMerge4's header comment and its
 // PakHeader, a voices.bin writer, and a runner that starts the built exes from out/ with mono.
 using System;
 using System.Collections.Generic;
