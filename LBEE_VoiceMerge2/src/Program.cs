@@ -25,18 +25,18 @@ class Program
         {
             byte[] headBuf = new byte[16];
             fs.Read(headBuf, 0, 16);
-            int hs0 = BitConverter.ToInt32(headBuf, 0);
+            int headerSize = BitConverter.ToInt32(headBuf, 0);
             // Bound the claimed header size before allocating a buffer of that size.
-            if (hs0 < 64 || hs0 > 16 * 1024 * 1024) { Console.WriteLine("bad header size"); return 3; }
-            data = new byte[hs0];
+            if (headerSize < 64 || headerSize > 16 * 1024 * 1024) { Console.WriteLine("bad header size"); return 3; }
+            data = new byte[headerSize];
             // Rewind so the buffer also holds the 16 bytes already read.
             fs.Position = 0;
-            int rd = 0;
-            while (rd < hs0)
+            int read = 0;
+            while (read < headerSize)
             {
-                int n = fs.Read(data, rd, hs0 - rd);
+                int n = fs.Read(data, read, headerSize - read);
                 if (n <= 0) break;
-                rd += n;
+                read += n;
             }
         }
 
@@ -60,10 +60,9 @@ class Program
             byte[] buf = new byte[vlen];
             Buffer.BlockCopy(vb, vPos, buf, 0, vlen);
             vPos += vlen;
-            int vid0 = hdr.IdStart;
             // Ids inside the archive's range replace entries, and a later duplicate id overwrites
             // an earlier one. All other clips are appended in file order, whatever id they carry.
-            if (vid >= vid0 && vid < vid0 + hdr.FileCount)
+            if (vid >= hdr.IdStart && vid < hdr.IdStart + hdr.FileCount)
                 updates[vid] = buf;
             else
                 extras.Add(buf);
@@ -139,7 +138,7 @@ class Program
             dataCursor += (long)((extras[e].Length + blockSize - 1) / blockSize) * blockSize;
         }
 
-        int tEntryPos = hdr.TableStart + 8 * newFileCount;
+        int chunkPos = hdr.TableStart + 8 * newFileCount;
         for (int i = 0; i < newFileCount; i++)
         {
             // The table stores offsets in block units, so every data offset must be a multiple of
@@ -149,8 +148,8 @@ class Program
         }
         foreach (var cb in chunkData)
         {
-            Buffer.BlockCopy(cb, 0, header, tEntryPos, cb.Length);
-            tEntryPos += cb.Length;
+            Buffer.BlockCopy(cb, 0, header, chunkPos, cb.Length);
+            chunkPos += cb.Length;
         }
 
         // Write to a temporary file so the original stays intact until the new archive is
@@ -171,8 +170,7 @@ class Program
                 }
                 else
                 {
-                    long oldOff = hdr.EntryOffset(i);
-                    src.Position = oldOff;
+                    src.Position = hdr.EntryOffset(i);
                     int left = origSize;
                     while (left > 0)
                     {
@@ -246,8 +244,7 @@ class Program
             FileCount = BitConverter.ToInt32(r, 4);
             IdStart = BitConverter.ToInt32(r, 8);
             BlockSize = BitConverter.ToInt32(r, 12);
-            const int pos0 = 32;
-            int pos = pos0, bit = 0;
+            int pos = 32, bit = 0;
             int nchunks = ReadByte(ref pos, ref bit);
             ReadBit(ref pos, ref bit);
             SkipBit(ref pos, ref bit);
@@ -255,12 +252,12 @@ class Program
             // chunks.
             for (int i = 0; i < Math.Max(0, nchunks); i++)
             {
-                int a0 = ReadByte(ref pos, ref bit);
-                int a1 = ReadByte(ref pos, ref bit);
-                int off1Pos = pos + (bit > 0 ? 1 : 0);
-                int a2 = ReadU32(ref pos, ref bit);
-                chunks.Add(new int[] { a0, a1, a2 });
-                chunkOffsetPositions.Add(off1Pos);
+                int index = ReadByte(ref pos, ref bit);
+                int type = ReadByte(ref pos, ref bit);
+                int offsetPos = pos + (bit > 0 ? 1 : 0);
+                int offset = ReadU32(ref pos, ref bit);
+                chunks.Add(new int[] { index, type, offset });
+                chunkOffsetPositions.Add(offsetPos);
             }
             // The entry table starts after aligning to 4 bytes and skipping one 32-bit field.
             if (bit > 0) { pos += 1; bit = 0; }
