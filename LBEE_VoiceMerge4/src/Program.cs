@@ -73,17 +73,17 @@ class Program
             pakSize = pakIn.Length;
             var lenBuf = new byte[16];
             ReadExactly(pakIn, lenBuf, 0, 16);
-            int headerSizeProbe0 = BitConverter.ToInt32(lenBuf, 0);
+            int headerSize = BitConverter.ToInt32(lenBuf, 0);
             // The header size is bounded to 64 bytes..16 MiB and to the file length before a
             // buffer of that size is allocated.
-            if (headerSizeProbe0 < 64 || headerSizeProbe0 > 16777216)
+            if (headerSize < 64 || headerSize > 16777216)
             {
-                Console.Error.WriteLine("bad header size: " + headerSizeProbe0); return EXIT_FORMAT;
+                Console.Error.WriteLine("bad header size: " + headerSize); return EXIT_FORMAT;
             }
-            if (headerSizeProbe0 > pakSize) { Console.Error.WriteLine("header size larger than file"); return EXIT_FORMAT; }
-            rawHeader = new byte[headerSizeProbe0];
+            if (headerSize > pakSize) { Console.Error.WriteLine("header size larger than file"); return EXIT_FORMAT; }
+            rawHeader = new byte[headerSize];
             pakIn.Position = 0;
-            ReadExactly(pakIn, rawHeader, 0, headerSizeProbe0);
+            ReadExactly(pakIn, rawHeader, 0, headerSize);
         }
         PakHeader oldH;
         try { oldH = new PakHeader(rawHeader); }
@@ -163,33 +163,32 @@ class Program
             voices.Count, payloadBytes, voices[0].Id, voices[voices.Count - 1].Id);
 
         // --- build new chunk blocks (append one entry at the end of each chunk)
-        int nb = oldH.FileCount;           // base count (append index)
-        int na = nb + voices.Count;        // new count
+        int baseCount = oldH.FileCount;
+        int newCount = baseCount + voices.Count;
         int blockSize = oldH.BlockSize;
         var chunks = new byte[oldH.ChunkCount][];
-        long origChunkData = 0, newChunkData = 0;
+        long origChunkData = 0;
         for (int c = 0; c < oldH.ChunkCount; c++)
         {
             int idx = oldH.ChunkIndex(c);
             int ctype = oldH.ChunkType(c);
             int co = oldH.ChunkOffset(c);
-            int clen = oldH.ChunkSize(ctype, nb);
-            int clen2 = oldH.ChunkSize(ctype, na);
+            int oldLen = oldH.ChunkSize(ctype, baseCount);
+            int newLen = oldH.ChunkSize(ctype, newCount);
             // Checked against the old count's size, since only those bytes are copied from the old
             // header.
-            if (co < 0 || (long)co + clen > rawHeader.Length)
+            if (co < 0 || (long)co + oldLen > rawHeader.Length)
             { Console.Error.WriteLine("chunk " + c + " data outside header"); return EXIT_FORMAT; }
-            origChunkData += clen;
-            newChunkData += clen2;
-            var nc = new byte[clen2];
+            origChunkData += oldLen;
+            var nc = new byte[newLen];
             // Existing bytes are copied unchanged and the grown tail starts zeroed. Type-1 bits
             // for appended entries are therefore clear.
-            Buffer.BlockCopy(rawHeader, co, nc, 0, clen);
+            Buffer.BlockCopy(rawHeader, co, nc, 0, oldLen);
             if (ctype == 2)
             {
                 // appended entries: 32767 in chunk index 1, 0 in the others
                 int fillVal = (idx == 1) ? 32767 : 0;
-                for (int i = nb; i < na; i++)
+                for (int i = baseCount; i < newCount; i++)
                 {
                     // Each 16-bit value is little-endian at byte 2*i of the chunk.
                     nc[2 * i] = (byte)fillVal;
@@ -206,26 +205,26 @@ class Program
         if (spareAvail < 0) { Console.Error.WriteLine("chunk data overruns the header"); return EXIT_HEADER; }
         long spareNeed = spareAvail;
         for (int c = 0; c < chunks.Length; c++) spareNeed += chunks[c].Length;
-        long newDataStart = oldH.TableStart + 8L * na + spareNeed;
+        long newDataStart = oldH.TableStart + 8L * newCount + spareNeed;
         int headerSizeNew = oldH.HeaderSize;
         if (newDataStart > headerSizeNew)
             headerSizeNew = (int)(((newDataStart + blockSize - 1) / blockSize) * blockSize);
 
         // payload layout: contiguous after the header, base entries first in table order,
         // then the appended voices
-        long[] entBlk = new long[na];
+        long[] entryBlocks = new long[newCount];
         // Entries are packed back to back, each taking ceil(size/block) blocks. A zero-size entry
         // takes no block and shares its block number with the next entry.
         long cursor = headerSizeNew / blockSize;
-        for (int i = 0; i < nb; i++)
+        for (int i = 0; i < baseCount; i++)
         {
             int sz = oldH.EntrySize(i);
-            entBlk[i] = cursor;
+            entryBlocks[i] = cursor;
             cursor += ((long)sz + blockSize - 1) / blockSize;
         }
         for (int j = 0; j < voices.Count; j++)
         {
-            entBlk[nb + j] = cursor;
+            entryBlocks[baseCount + j] = cursor;
             cursor += ((long)voices[j].Size + blockSize - 1) / blockSize;
         }
         long newTotal = headerSizeNew + (cursor - headerSizeNew / blockSize) * (long)blockSize;
@@ -253,9 +252,9 @@ class Program
         // stay as they were. Total size and count are replaced next.
         Buffer.BlockCopy(rawHeader, 0, newHeader, 0, oldH.TableStart);
         WriteU32(newHeader, 0, headerSizeNew);
-        WriteU32(newHeader, 4, na);
+        WriteU32(newHeader, 4, newCount);
         // chunk offsets: data placed right after the new table, then remaining data contiguous
-        long dataPos = oldH.TableStart + 8L * na;
+        long dataPos = oldH.TableStart + 8L * newCount;
         // Offsets are assigned in descriptor order, which must match the order the chunk bytes are
         // copied in below.
         for (int c = 0; c < chunks.Length; c++)
@@ -263,25 +262,25 @@ class Program
             WriteU32(newHeader, oldH.ChunkOffsetPosition(c), (int)dataPos);
             dataPos += chunks[c].Length;
         }
-        int tw = oldH.TableStart;
-        for (int i = 0; i < nb; i++)
+        int writePos = oldH.TableStart;
+        for (int i = 0; i < baseCount; i++)
         {
-            WriteU32(newHeader, tw, (int)entBlk[i]);
-            WriteU32(newHeader, tw + 4, oldH.EntrySize(i));
-            tw += 8;
+            WriteU32(newHeader, writePos, (int)entryBlocks[i]);
+            WriteU32(newHeader, writePos + 4, oldH.EntrySize(i));
+            writePos += 8;
         }
         for (int j = 0; j < voices.Count; j++)
         {
-            WriteU32(newHeader, tw, (int)entBlk[nb + j]);
-            WriteU32(newHeader, tw + 4, voices[j].Size);
-            tw += 8;
+            WriteU32(newHeader, writePos, (int)entryBlocks[baseCount + j]);
+            WriteU32(newHeader, writePos + 4, voices[j].Size);
+            writePos += 8;
         }
         for (int c = 0; c < chunks.Length; c++)
         {
-            Buffer.BlockCopy(chunks[c], 0, newHeader, tw, chunks[c].Length);
-            tw += chunks[c].Length;
+            Buffer.BlockCopy(chunks[c], 0, newHeader, writePos, chunks[c].Length);
+            writePos += chunks[c].Length;
         }
-        if (tw > headerSizeNew) { Console.Error.WriteLine("internal error: header overflow"); return EXIT_HEADER; }
+        if (writePos > headerSizeNew) { Console.Error.WriteLine("internal error: header overflow"); return EXIT_HEADER; }
 
         // --- write the merged file: base payload copied from the pak, voices copied from voices.bin
         string tmpPath = pakPath + ".new";
@@ -299,7 +298,7 @@ class Program
                 var copyBuf = new byte[COPY_BUF];
                 outp.Write(newHeader, 0, newHeader.Length);
                 // base entries: stream in file-table order
-                for (int i = 0; i < nb; i++)
+                for (int i = 0; i < baseCount; i++)
                 {
                     int sz = oldH.EntrySize(i);
                     // Old payloads may sit anywhere in the old pak, so each is read from its own
@@ -309,7 +308,7 @@ class Program
                     // Pads to a block boundary so the next payload starts at the block number
                     // written in the table. A 1000-byte clip with block 2048 gets 1048 zero bytes.
                     WriteZeros(outp, ((long)sz + blockSize - 1) / blockSize * blockSize - sz);
-                    if ((i & 4095) == 4095) Console.WriteLine("  base {0}/{1}", i + 1, nb);
+                    if ((i & 4095) == 4095) Console.WriteLine("  base {0}/{1}", i + 1, baseCount);
                 }
                 // appended voices in ascending id order
                 for (int j = 0; j < voices.Count; j++)
@@ -327,7 +326,7 @@ class Program
             // rethrowing. Main then maps the error to EXIT_IO.
             if (tmpInfo.Length != newTotal)
             { Console.Error.WriteLine("verify failed: size {0} != expected {1}", tmpInfo.Length, newTotal); return EXIT_IO; }
-            VerifyHeader(tmpPath, na, headerSizeNew, oldH, voices.Count, blockSize, newTotal);
+            VerifyHeader(tmpPath, newCount, headerSizeNew, oldH, voices.Count, blockSize, newTotal);
         }
         catch { TryDelete(tmpPath); throw; }
 
@@ -359,7 +358,7 @@ class Program
             }
         }
         var finalInfo = new FileInfo(pakPath);
-        Console.WriteLine("done. count={0} size={1} bytes", na, finalInfo.Length);
+        Console.WriteLine("done. count={0} size={1} bytes", newCount, finalInfo.Length);
         Console.WriteLine("original (vanilla) backed up to: " + bakPath);
         return EXIT_OK;
     }
@@ -466,11 +465,11 @@ class Program
         List<int> chunkType = new List<int>();
         List<int> chunkOffset = new List<int>();
         List<int> chunkOffsetPos = new List<int>();
-        byte[] rawTable;
+        byte[] rawHeader;
 
         public PakHeader(byte[] raw)
         {
-            rawTable = raw;
+            rawHeader = raw;
             if (raw.Length < 32) throw new ArgumentException("header too small");
             HeaderSize = BitConverter.ToInt32(raw, 0);
             FileCount = BitConverter.ToInt32(raw, 4);
@@ -519,8 +518,8 @@ class Program
         /// The table stores block numbers. Widening before the multiply keeps block 2,000,000 x
         /// 2048 = 4,096,000,000 from overflowing int.
         /// </summary>
-        public long EntryOffset(int i) { return (long)BitConverter.ToInt32(rawTable, TableStart + 8 * i) * BlockSize; }
-        public int EntrySize(int i) { return BitConverter.ToInt32(rawTable, TableStart + 8 * i + 4); }
+        public long EntryOffset(int i) { return (long)BitConverter.ToInt32(rawHeader, TableStart + 8 * i) * BlockSize; }
+        public int EntrySize(int i) { return BitConverter.ToInt32(rawHeader, TableStart + 8 * i + 4); }
         /// <summary>
         /// Type 2 holds one 16-bit value per entry, and type 1 holds one bit per entry rounded up
         /// to whole bytes. For 41266 entries that is 82532 and 5159 bytes.
